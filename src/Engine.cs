@@ -50,7 +50,7 @@ namespace Callavia {
             ct.ThrowIfCancellationRequested();
             // The hashes come from the bundle files, which were copied unchanged into the version
             // folder.
-            Store.Activate(p,new BuildVersion{Directory=version,Executable=exe,Commit=XtxCommit,ExeHash=Store.Hash(binary),PlayScriptHash=Store.Hash(script),Installed=DateTime.UtcNow.ToString("o")});
+            Store.Activate(p,new BuildVersion{Directory=version,Exe=exe,Commit=XtxCommit,ExeHash=Store.Hash(binary),PlayScriptHash=Store.Hash(script),Installed=DateTime.UtcNow.ToString("o")});
         }
         public async Task Install(Project p,Options options,CancellationToken ct){
             // The bundled copy is used only when there is no available active version; otherwise
@@ -143,7 +143,7 @@ namespace Callavia {
             ct.ThrowIfCancellationRequested();
             // Activation is the last step and runs only after every check has passed and no
             // cancellation was requested.
-            Store.Activate(p,new BuildVersion{Directory=version,Executable=Path.Combine(bin,"victory.exe"),Commit=sha,PlayScriptHash=scriptHash,ExeHash=Store.Hash(Path.Combine(bin,"victory.exe")),Installed=DateTime.UtcNow.ToString("o")});
+            Store.Activate(p,new BuildVersion{Directory=version,Exe=Path.Combine(bin,"victory.exe"),Commit=sha,PlayScriptHash=scriptHash,ExeHash=Store.Hash(Path.Combine(bin,"victory.exe")),Installed=DateTime.UtcNow.ToString("o")});
             stage(p.Name+" instalado · "+sha.Substring(0,8));
         }
         private static void CopyDirectory(string from,string to){Directory.CreateDirectory(to);foreach(var f in Directory.GetFiles(from))File.Copy(f,Path.Combine(to,Path.GetFileName(f)));foreach(var child in Directory.GetDirectories(from))CopyDirectory(child,Path.Combine(to,Path.GetFileName(child)));}
@@ -263,7 +263,7 @@ namespace Callavia {
             if(!System.Text.RegularExpressions.Regex.IsMatch(result.Output,@"\brun\b")||!System.Text.RegularExpressions.Regex.IsMatch(result.Output,@"\btranslate\b"))throw new IOException("Ese ejecutable no ofrece los comandos esperados.");
             // Imported builds are marked External with no commit; only the executable hash is
             // recorded.
-            Store.Activate(p,new BuildVersion{Directory=Path.GetDirectoryName(exe),Executable=exe,External=true,Commit=null,ExeHash=Store.Hash(exe),Installed=DateTime.UtcNow.ToString("o")});
+            Store.Activate(p,new BuildVersion{Directory=Path.GetDirectoryName(exe),Exe=exe,External=true,Commit=null,ExeHash=Store.Hash(exe),Installed=DateTime.UtcNow.ToString("o")});
         }
     }
 }
