@@ -27,7 +27,7 @@ namespace Callavia
             // single-instance lock or opens a window.
             if (args.Length > 0 && args[0] == "--callavia-game-child") return GameSession.Child(args);
             if (args.Length >= 2 && args[0] == "--test-args") { File.WriteAllText(args[1], new JavaScriptSerializer().Serialize(args.Skip(2).ToArray()), Encoding.UTF8); return 0; }
-            if (args.Length >= 2 && args[0] == "--test-delay") { var path = args[1]; File.WriteAllText(path, Process.GetCurrentProcess().Id.ToString()); Thread.Sleep(30000); return 0; }
+            if (args.Length >= 2 && args[0] == "--test-delay") { File.WriteAllText(args[1], Process.GetCurrentProcess().Id.ToString()); Thread.Sleep(30000); return 0; }
             var data = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CallaviaLauncher");
             // A trailing --data-dir with no value after it is ignored and the default folder is
             // kept.
