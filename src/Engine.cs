@@ -194,7 +194,7 @@ namespace Callavia {
         public static Dictionary<string,string> FoxProfile(){
             // Inherited VICTORY_* variables are mapped to null, except the four paths
             // EnvironmentFor sets. Keys compare without case, as Windows variable names do.
-            var env=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);foreach(var key in Environment.GetEnvironmentVariables().Keys)if(((string)key).StartsWith("VICTORY_",StringComparison.OrdinalIgnoreCase)&&!new[]{"VICTORY_CONFIG","VICTORY_GAME_DIR","VICTORY_CACHE_DIR","VICTORY_DATA_DIR"}.Contains((string)key,StringComparer.OrdinalIgnoreCase))env[(string)key]=null;
+            var env=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);foreach(string key in Environment.GetEnvironmentVariables().Keys)if(key.StartsWith("VICTORY_",StringComparison.OrdinalIgnoreCase)&&!new[]{"VICTORY_CONFIG","VICTORY_GAME_DIR","VICTORY_CACHE_DIR","VICTORY_DATA_DIR"}.Contains(key,StringComparer.OrdinalIgnoreCase))env[key]=null;
             // Each item is NAME=VALUE with no spaces or extra '='; every name gets the VICTORY_
             // prefix, so AMBIENT=0.8 becomes VICTORY_AMBIENT=0.8.
             foreach(var item in"AMBIENT_AIR=1.5 TEXTURE_NO_WAIT=1 RELAY=2 WIDE_BACK=1 CARD_REHASH_RUNS=1 JOIN_COPIES=1 INDIRECT_WINDOW=1 RELAY_COPY=1 CARD_STEPS=2 INDIRECT_BATCH=2 MAP_THREADS=1 CARD_AWAKE=1 SHOW_AFTER=1 AMBIENT=0.8 THIN=1 JOIN_PARTS=8 UPLOAD_AHEAD=1 LEVELS_ON_DEMAND=1 CARD_BUFFERS_MIN_KB=64 LOG=warn".Split(' ')){var parts=item.Split('=');env["VICTORY_"+parts[0]]=parts[1];}
