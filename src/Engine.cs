@@ -69,7 +69,7 @@ namespace Callavia {
                 (await runner.Run(git,new[]{"init",src},Store.Root,null,ct,60)).Ensure("Crear repositorio");
                 (await runner.Run(git,new[]{"-C",src,"remote","add","origin",p.Url},Store.Root,null,ct,30)).Ensure("Configurar origen");
             }
-            // Recover from a process that disappeared after init but before adding proof of the origin.
+            // Repairs a download that stopped after git init but before the origin was added.
             var origin=await runner.Run(git,new[]{"-C",src,"remote","get-url","origin"},Store.Root,null,ct,30);
             // Exit code 2 from get-url is treated as a missing origin and repaired once, then
             // re-read; any other failure falls through to Ensure below.
@@ -210,7 +210,7 @@ namespace Callavia {
             var installation=Store.Get(p);Store.Verify(installation.Active);
             var locked=new List<FileStream>();
             try{
-                // A locked FD prevents Windows from merely replacing the checked file after verification.
+                // Each game file stays open with FileShare.Read until the run ends, so none can be changed or replaced meanwhile.
                 if(p.IsXtx||p.IsFox){var pending=new Stack<string>();pending.Push(Path.GetDirectoryName(o.GameExe));while(pending.Count>0)foreach(var entry in Directory.EnumerateFileSystemEntries(pending.Pop())){
                     ct.ThrowIfCancellationRequested();var attr=File.GetAttributes(entry);if((attr&FileAttributes.ReparsePoint)!=0)throw new IOException("No se pudo proteger el enlace "+entry);
                     if((attr&FileAttributes.Directory)!=0)pending.Push(entry);else locked.Add(new FileStream(entry,FileMode.Open,FileAccess.Read,FileShare.Read));}}
@@ -228,7 +228,7 @@ namespace Callavia {
                 // Both forms end with exit $LASTEXITCODE so the script's exit code reaches Ensure.
                 // The catch branch maps any thrown error to 1.
                 var command=p.IsXtx?"$ErrorActionPreference='Stop'; & $env:CALLAVIA_SCRIPT -Exe $env:CALLAVIA_GAME -Build diag; exit $LASTEXITCODE":"try { & $env:CALLAVIA_SCRIPT -Game $env:CALLAVIA_GAME -Cache $env:VICTORY_CACHE_DIR -Data $env:VICTORY_DATA_DIR -Exe $env:CALLAVIA_EXE; exit $LASTEXITCODE } catch { Write-Error $_; exit 1 }";
-                // %SystemRoot% can be absent when the parent were also scrubbed; Environment reads the trusted Windows API instead.
+                // %SystemRoot% can be absent when the parent's environment was scrubbed too; Environment reads the trusted Windows API instead.
                 var powershell=Path.Combine(Environment.SystemDirectory,"WindowsPowerShell\\v1.0\\powershell.exe");
                 var r=await runner.Run(powershell,new[]{"-NoProfile","-NonInteractive","-ExecutionPolicy","Bypass","-Command",command},run,env,ct,0);r.Ensure(p.IsXtx?p.Name:p.Name+" (registro en "+Path.Combine(run,"ztrx.log")+")");return;
             }
